@@ -14,7 +14,7 @@ using Xunit;
 /// </summary>
 sealed class Game : IDisposable
 {
-    static int nextPort = 31000 + Environment.ProcessId % 300 * 60;
+    static int nextPort = 20000 + Environment.ProcessId % 200 * 50;   // below the ephemeral ports
     static string Bin => AppContext.BaseDirectory;
 
     public readonly string Dir;
@@ -58,11 +58,14 @@ sealed class Game : IDisposable
 
     public Game Start(string mode, string arg = null)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (var a in new[] { Path.Combine(Bin, "GameHost.dll"), mode, Dir, arg ?? (mode == "server" ? Port.ToString() : "Steam_1") }) psi.ArgumentList.Add(a);
         process = Process.Start(psi);
-        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        DataReceivedEventHandler read = (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        process.OutputDataReceived += read;
+        process.ErrorDataReceived += read;
         process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         Expect(mode == "server" ? "Server started" : "Main menu");
         if (mode == "server") Assert.Equal(HttpStatusCode.OK, Http("autoupgrayedd/manifest", null, 50).StatusCode);
         return this;
@@ -134,5 +137,6 @@ sealed class Game : IDisposable
         // Closing the input ends this game and any game that an update restarted on the same input.
         try { process?.StandardInput.Close(); } catch (IOException) { }
         if (process != null && !process.WaitForExit(5000)) process.Kill(true);
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
