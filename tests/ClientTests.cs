@@ -8,7 +8,6 @@ using Xunit;
 
 public class ClientTests
 {
-    static string Connect(Game server) => "connect 127.0.0.1 " + server.Port;
     // The game port whose HTTP port (+1) is the given one.
     static string ConnectHttp(int httpPort) => "connect 127.0.0.1 " + (httpPort - 1);
 
@@ -17,11 +16,11 @@ public class ClientTests
     {
         using var s = new Game(g => g.Mod("ModA", "1")).Start("server");
         using var c = new Game(g => g.Mod("ModA", "1")).Start("client");
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         string first = c.Expect("Joining 127.0.0.1:" + s.Port);
         Assert.Contains("all 2 server mods up to date", first);
         Assert.DoesNotContain("Box:", first);
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         Assert.DoesNotContain("up to date", c.Expect("Joining"));
     }
 
@@ -36,7 +35,7 @@ public class ClientTests
             g.Write("UserData/AutoUpgrayedd/state.json", "{\"Disabled\":{\"ModD\":\"3\"}}");
             for (int i = 0; i < 9; i++) g.Mod("Old" + i, "1");
         }).Start("client");
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         string box = c.Expect("Button 3: xuiCancel");
         foreach (var line in new[] { "Box: This server uses other mods", "↑[-] ModA mod 0.9 → 1.0\n", "+[-] ModC mod 2\n", "+[-] ModD mod 3 (from cache)\n",
                                      "… and 2 more", "Download: 1 KB", "The game restarts", "Button 1: Update", "Button 2: Join anyway" })
@@ -51,7 +50,7 @@ public class ClientTests
     {
         using var s = new Game(g => g.Mod("ModA", "1")).Start("server");
         using var c = new Game().Start("client");
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         c.Expect("Button 3");
         c.Send("3");
         c.Expect("Main menu");

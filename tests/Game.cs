@@ -38,6 +38,8 @@ sealed class Game : IDisposable
     public string Mods => Path.Combine(Dir, "Mods");
     public string Data => Path.Combine(Dir, "UserData", "AutoUpgrayedd");
     public string Url => "http://127.0.0.1:" + (Port + 1) + "/";
+    /// <summary>The client's line that connects to this game as a server.</summary>
+    public string Connect => "connect 127.0.0.1 " + Port;
 
     public string Mod(string name, string version, string data = null, bool withPackage = false, string under = null)
     {

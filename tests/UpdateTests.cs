@@ -4,14 +4,13 @@ using Xunit;
 
 public class UpdateTests
 {
-    static string Connect(Game server) => "connect 127.0.0.1 " + server.Port;
 
     [Fact]
     public void UpdateRestartsTheGameWhichRejoinsWithTheServersMods()
     {
         using var s = new Game(g => { g.Mod("ModA", "1.0"); g.Mod("ModC", "2"); }).Start("server");
         using var c = new Game(g => { g.Mod("ModA", "0.9"); g.Mod("ModB", "1"); }).Start("client");
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         c.Expect("Button 3");
         c.Send("1");
         Assert.Contains("Downloading mod 2 of 2", c.Expect("Quit"));
@@ -29,7 +28,7 @@ public class UpdateTests
         using var s = new Game(g => g.Mod("ModA", "1.0")).Start("server");
         foreach (var zip in Directory.GetFiles(Path.Combine(s.Data, "archives"), "ModA-*.zip")) File.AppendAllText(zip, "x");
         using var c = new Game(g => g.Mod("ModA", "0.9")).Start("client");
-        c.Send(Connect(s));
+        c.Send(s.Connect);
         c.Expect("Button 3");
         c.Send("1");
         c.Expect("Box: Mod update failed");
@@ -58,7 +57,7 @@ public class UpdateTests
         using var c = new Game().Start("client");
         using (ServerTests.HoldDownload(s))
         {
-            c.Send(Connect(s));
+            c.Send(s.Connect);
             c.Expect("Button 3");
             c.Send("1");
             c.Expect("retry 1");   // the server is busy, so the download waits
