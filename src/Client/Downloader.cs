@@ -73,6 +73,7 @@ namespace AutoUpgrayedd.Client
                 if (r != null)
                 {
                     int code = (int)r.StatusCode;
+                    r.Close();
                     // Only a 404 means the server has no endpoint. Any other HTTP status blocks a
                     // silent join.
                     if (code == 404) throw new ManifestUnavailableException("No AutoUpgrayedd endpoint on server", true);
@@ -175,6 +176,8 @@ namespace AutoUpgrayedd.Client
                 }
                 catch (WebException e) when (attempt < 6 && !ct.IsCancellationRequested && IsRetryable(e))
                 {
+                    // The error response is closed so its connection is free for the next attempt.
+                    if (e.Response != null) e.Response.Close();
                     AuLog.Warn(string.Format("download {0} failed ({1}), retry {2}", url, e.Message, attempt));
                     // Linear backoff: 3, 6, 9, 12, 15 s after attempts 1–5. The sixth failure
                     // propagates.
@@ -185,6 +188,11 @@ namespace AutoUpgrayedd.Client
                     // Abort from ct.Register surfaces as WebException; report it as the cancellation it is
                     // so the caller's OperationCanceledException handler treats it quietly
                     throw new OperationCanceledException(ct);
+                }
+                catch (WebException e) when (e.Response != null)
+                {
+                    e.Response.Close();
+                    throw;
                 }
             }
         }

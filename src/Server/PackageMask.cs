@@ -94,9 +94,13 @@ namespace AutoUpgrayedd.Server
             _connecting = null;
             try
             {
-                // If the check throws, the client gets the unmasked list.
-                if (_cInfo != null && ClientGate.HasNoCheckIn(_cInfo) && MaskFor(NetPackageManager.PackageMappings) != null)
-                    _connecting = _cInfo;
+                // If the check throws, the client gets the unmasked list. WriteLock keeps a masked
+                // write's swapped array from being read here as the real one.
+                lock (WriteLock)
+                {
+                    if (_cInfo != null && ClientGate.HasNoCheckIn(_cInfo) && MaskFor(NetPackageManager.PackageMappings) != null)
+                        _connecting = _cInfo;
+                }
             }
             catch (Exception e) { AuLog.Warn("package mask check failed: " + e.Message); }
         }
