@@ -55,7 +55,7 @@ namespace AutoUpgrayedd.Client
             if (!string.IsNullOrEmpty(playerIds)) req.Headers["X-AutoUpgrayedd-Player"] = playerIds;
             try
             {
-                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (var resp = req.GetResponse())
                 using (var sr = new StreamReader(resp.GetResponseStream()))
                 {
                     var m = JsonFile.Deserialize<ServerManifest>(sr.ReadToEnd());

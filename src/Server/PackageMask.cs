@@ -50,7 +50,6 @@ namespace AutoUpgrayedd.Server
         /// </summary>
         public static bool TakeMasked(int clientNumber)
         {
-            byte _;
             return MaskedClients.TryRemove(clientNumber, out _);
         }
 
