@@ -103,7 +103,7 @@ namespace AutoUpgrayedd.Client
         public static Dictionary<string, string> DownloadAll(string baseUrl, List<SyncAction> actions, string stagingRoot,
             Action<int, int, string, long, long> progress, CancellationToken ct)
         {
-            var done = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var done = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var todo = actions.Where(a => a.NeedsDownload).ToList();
             // Progress is measured against the manifest's declared sizes, not the bytes actually
             // received.
@@ -216,7 +216,7 @@ namespace AutoUpgrayedd.Client
             string norm = Path.GetFullPath(dir).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             // Throws if the manifest lists the same path twice.
             var known = mod.Files.ToDictionary(f => f.Path, StringComparer.Ordinal);
-            using (var zip = System.IO.Compression.ZipFile.OpenRead(zipPath))
+            using (var zip = ZipFile.OpenRead(zipPath))
             {
                 foreach (var entry in zip.Entries)
                 {

@@ -42,7 +42,7 @@ namespace AutoUpgrayedd.Server
             _gamePort = gamePort;
         }
 
-        private static string InstallerFile => System.IO.Path.Combine(ModApi.ModPath, "tools", "AutoUpgrayeddInstaller.exe");
+        private static string InstallerFile => Path.Combine(ModApi.ModPath, "tools", "AutoUpgrayeddInstaller.exe");
 
         public void SetContent(ManifestBuilder.Result content)
         {
@@ -126,9 +126,9 @@ namespace AutoUpgrayedd.Server
                             Host = host,
                             GamePort = _gamePort,
                             HttpPort = _port,
-                            InstallerAvailable = System.IO.File.Exists(InstallerFile),
+                            InstallerAvailable = File.Exists(InstallerFile),
                             InstallerPath = InstallerPath,
-                            InstallerSize = System.IO.File.Exists(InstallerFile) ? new System.IO.FileInfo(InstallerFile).Length : 0,
+                            InstallerSize = File.Exists(InstallerFile) ? new FileInfo(InstallerFile).Length : 0,
                         };
                         Send(stream, 200, "text/html; charset=utf-8", LandingPage.Render(content, ctx), head);
                     }
@@ -195,7 +195,7 @@ namespace AutoUpgrayedd.Server
         /// </summary>
         private static string[] ReadHeaders(Stream s)
         {
-            var ms = new System.IO.MemoryStream();
+            var ms = new MemoryStream();
             int lastCrLf = 0;
             while (ms.Length < 16 * 1024)
             {
@@ -209,7 +209,7 @@ namespace AutoUpgrayedd.Server
             return lines.Length > 0 ? lines : null;
         }
 
-        private static bool EndsWithLfLf(System.IO.MemoryStream m)
+        private static bool EndsWithLfLf(MemoryStream m)
         {
             // GetBuffer can be longer than the data written, so only Length counts.
             var buf = m.GetBuffer();
@@ -245,7 +245,7 @@ namespace AutoUpgrayedd.Server
         /// (JSON, its length, then the marker).</summary>
         private void SendInstaller(Stream stream, string host, ManifestBuilder.Result content, bool head)
         {
-            if (!System.IO.File.Exists(InstallerFile))
+            if (!File.Exists(InstallerFile))
             {
                 Send(stream, 404, "text/plain", "Installer not available on this server", head);
                 return;
@@ -254,14 +254,14 @@ namespace AutoUpgrayedd.Server
             // writing. Layout: exe bytes, UTF-8 JSON, 4-byte JSON length in machine byte order,
             // then the 8-byte ASCII marker. A 100-byte JSON grows the file by 112 bytes, and a
             // reader works backwards from the end.
-            var exe = System.IO.File.ReadAllBytes(InstallerFile);
-            var payload = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<string, object> {
+            var exe = File.ReadAllBytes(InstallerFile);
+            var payload = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new Dictionary<string, object> {
                 ["ServerBaseUrl"] = "http://" + (host.Contains(":") ? "[" + host + "]" : host) + ":" + _port + "/",
                 ["GameHost"] = host,
                 ["GamePort"] = _gamePort,
                 ["ServerName"] = (content != null ? content.Manifest.ServerName : null) ?? "",
             }));
-            var framed = new System.IO.MemoryStream();
+            var framed = new MemoryStream();
             framed.Write(exe, 0, exe.Length);
             framed.Write(payload, 0, payload.Length);
             framed.Write(BitConverter.GetBytes(payload.Length), 0, 4);
@@ -302,7 +302,7 @@ namespace AutoUpgrayedd.Server
 
         private static string FriendlyZipName(string file)
         {
-            var stem = System.IO.Path.GetFileNameWithoutExtension(file);
+            var stem = Path.GetFileNameWithoutExtension(file);
             // Only the last hyphen is cut. "MyMod-ab12.zip" gives "MyMod.zip", but an unhashed
             // "My-Mod" also becomes "My.zip". A name with no hyphen, or only a leading one, is
             // kept.

@@ -26,8 +26,8 @@ namespace AutoUpgrayedd.Server
         [ThreadStatic]
         private static ClientInfo _connecting;
         private static ServerConfig _cfg;
-        private static System.Type[] _maskSource;
-        private static System.Type[] _mask;
+        private static Type[] _maskSource;
+        private static Type[] _mask;
         private static bool _anyHidden;
 
         public static void Install(ServerConfig cfg)
@@ -53,7 +53,7 @@ namespace AutoUpgrayedd.Server
             return MaskedClients.TryRemove(clientNumber, out _);
         }
 
-        private static System.Type[] MaskFor(System.Type[] real)
+        private static Type[] MaskFor(Type[] real)
         {
             if (real == null) return null;
             lock (MaskLock)
@@ -73,7 +73,7 @@ namespace AutoUpgrayedd.Server
             }
         }
 
-        private static bool IsModPackage(System.Type t)
+        private static bool IsModPackage(Type t)
         {
             // Classes from the game's own assembly are never hidden. A mod is left visible when
             // its name matches any exclude glob.
@@ -125,7 +125,7 @@ namespace AutoUpgrayedd.Server
 
         private sealed class WriteState
         {
-            public System.Type[] Saved;
+            public Type[] Saved;
             public bool Swapped;
         }
 
