@@ -293,11 +293,11 @@ namespace AutoUpgrayedd.Server
                 // anything else falls through to the next Host line or the local address.
                 if (host.Length > 0 && host.Length < 256 && host.All(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' || c == ':')) return host;
             }
-            var ep = ((IPEndPoint)client.Client.LocalEndPoint).Address;
+            var local = ((IPEndPoint)client.Client.LocalEndPoint).Address;
             // An IPv4 client on a dual-mode socket is reported in dotted IPv4 form, not
             // "::ffff:a.b.c.d".
-            if (ep.IsIPv4MappedToIPv6) ep = ep.MapToIPv4();
-            return ep.ToString();
+            if (local.IsIPv4MappedToIPv6) local = local.MapToIPv4();
+            return local.ToString();
         }
 
         private static string FriendlyZipName(string file)
